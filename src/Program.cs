@@ -63,6 +63,8 @@ var dbPath = Path.Combine(dataDir, "a-hap.db");
 var runtimeSettingsPath =
     Path.Combine(dataDir, "runtime-settings.json");
 
+builder.Configuration["RuntimeSettingsPath"] = runtimeSettingsPath;
+
 builder.Configuration.AddJsonFile(
     runtimeSettingsPath,
     optional: true,
@@ -100,7 +102,10 @@ builder.Services
         options.SlidingExpiration = true;
     });
 
-builder.Services.AddAuthorization();
+builder.Services.AddAuthorization(options =>
+{
+    options.AddPolicy("ManageSettings", policy => policy.RequireRole("Admin"));
+});
 builder.Services.AddCascadingAuthenticationState();
 builder.Services.AddHttpContextAccessor();
 
@@ -427,7 +432,7 @@ app.MapPost(
         [FromForm] string Username,
         [FromForm] string Password,
         [FromForm] string ReturnUrl,
-        [FromForm] string RememberMe,
+        [FromForm] string? RememberMe,
         IDbContextFactory<AppDbContext> dbFactory) =>
     {
         if (string.IsNullOrWhiteSpace(Username) ||

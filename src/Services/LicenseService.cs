@@ -73,6 +73,67 @@ public class LicenseService : ILicenseService
         return BuildStatusResult(state);
     }
 
+    public async Task<bool> IsLicensedOrTrialActiveAsync()
+    {
+        var status = await GetStatusAsync();
+        return status.Status is LicenseStatusKind.Activated or LicenseStatusKind.TrialActive;
+    }
+
+    /// <summary>
+    /// Asks the configured trial URL to start the trial of an installation that is neither
+    /// activated nor has trial dates, and stores the dates only when the server reports success.
+    /// Any other outcome throws InvalidOperationException and leaves the local row unchanged.
+    /// </summary>
+    public async Task StartTrialIfNeededAsync()
+    {
+        var state = await GetOrCreateLicenseStateAsync();
+        if (state.IsActivated || state.TrialStartedAtUtc.HasValue || state.TrialExpiresAtUtc.HasValue)
+        {
+            return;
+        }
+
+        var trialUrl = _configuration["LicenseServer:TrialUrl"];
+        if (string.IsNullOrWhiteSpace(trialUrl))
+        {
+            throw new InvalidOperationException("License trial server URL is not configured.");
+        }
+
+        var client = _httpClientFactory.CreateClient();
+
+        using var response = await client.PostAsJsonAsync(trialUrl, new
+        {
+            state.InstallationId,
+            state.MachineFingerprintHash,
+            ProductCode = "A-HAP"
+        });
+
+        TrialStatusResponse? trialResponse = null;
+
+        try
+        {
+            trialResponse = await response.Content.ReadFromJsonAsync<TrialStatusResponse>();
+        }
+        catch
+        {
+        }
+
+        if (!response.IsSuccessStatusCode ||
+            trialResponse is not { Success: true, TrialStartedAtUtc: not null, TrialExpiresAtUtc: not null })
+        {
+            throw new InvalidOperationException(
+                string.IsNullOrWhiteSpace(trialResponse?.Message)
+                    ? $"Trial start failed. Server returned HTTP {(int)response.StatusCode}."
+                    : trialResponse.Message);
+        }
+
+        await using var db = await _dbFactory.CreateDbContextAsync();
+        db.LicenseStates.Attach(state);
+        state.TrialStartedAtUtc = trialResponse.TrialStartedAtUtc;
+        state.TrialExpiresAtUtc = trialResponse.TrialExpiresAtUtc;
+        state.UpdatedAtUtc = DateTime.UtcNow;
+        await db.SaveChangesAsync();
+    }
+
     /// <summary>
     /// Marks the installation activated locally without contacting the license server;
     /// ActivateOnlineAsync calls this only after the server reports success.

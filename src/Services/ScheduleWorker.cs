@@ -186,9 +186,9 @@ namespace ESP32_Controller.Services
                     }
                 }
 
-                // A schedule disabled here is excluded from the desired-state pass below. Its
-                // output is then driven only by the schedule's other enabled entries, or is left
-                // unchanged if none of them remain.
+                // A schedule disabled here still takes part in the desired-state pass below, where
+                // it is no longer active, so its output goes OFF unless another schedule holds it
+                // ON. From the next pass on it is not loaded.
                 if (ShouldAutoDisableSchedule(schedule, now))
                 {
                     schedule.IsEnabled = false;
@@ -201,9 +201,9 @@ namespace ESP32_Controller.Services
                 db.FiredTriggers.AddRange(firedNow);
 
             // Several schedules on one output combine with OR: the output is on if any of them is
-            // active, and off if at least one of them is unexpired and none is active. Outputs
-            // that have no unexpired schedule are missing from the result and keep their status.
-            var desiredStates = ComputeDesiredOutputStates(outputs, schedules.Where(s => s.IsEnabled).ToList(), now);
+            // active, and off if none is. Outputs that have no schedule in this pass are missing
+            // from the result and keep their status.
+            var desiredStates = ComputeDesiredOutputStates(outputs, schedules, now);
             foreach (var output in outputs)
             {
                 if (desiredStates.TryGetValue(output.OutputId, out bool desired) && output.Status != desired)
@@ -286,7 +286,7 @@ namespace ESP32_Controller.Services
                     }
                 }
 
-                var states = ComputeDesiredOutputStates(outputs, schedules.Where(s => s.IsEnabled).ToList(), now);
+                var states = ComputeDesiredOutputStates(outputs, schedules, now);
                 foreach (var output in outputs)
                 {
                     if (states.TryGetValue(output.OutputId, out bool desired) && output.Status != desired)
@@ -314,13 +314,9 @@ namespace ESP32_Controller.Services
             var desired = new Dictionary<int, bool>();
             foreach (var schedule in schedules)
             {
-                // Callers already pass only enabled schedules; this check keeps the rule in force
-                // if any other list is passed in.
-                if (!schedule.IsEnabled) continue;
-                if (IsScheduleExpired(schedule, now)) continue;
-
-                // Unexpired schedules default their output to off, and any one active schedule
-                // turns it on.
+                // Callers pass the schedules that were enabled when the pass began, including any
+                // expired or finished on this pass. Each defaults its output to off, and any one
+                // active schedule turns it on.
                 if (!desired.ContainsKey(schedule.OutputId))
                     desired[schedule.OutputId] = false;
 
@@ -410,6 +406,10 @@ namespace ESP32_Controller.Services
 
                 var anchor = candidateDate.Add(anchorTime);
                 if (schedule.ScheduleEndsAt.HasValue && anchor > schedule.ScheduleEndsAt.Value) continue;
+                // A date's cycles run until the next day's anchor, as in IsCurrentlyActive, so a
+                // date whose cycles have ended is skipped.
+                var nextAnchor = anchor.AddDays(1);
+                if (nextAnchor <= now) continue;
 
                 int startIndex;
                 if (now < anchor)
@@ -433,6 +433,10 @@ namespace ESP32_Controller.Services
                     var startTime = anchor.AddMinutes(i * cycle);
                     var stopTime = startTime.AddMinutes(duration);
 
+                    if (startTime >= nextAnchor) break;
+                    if (stopTime > nextAnchor)
+                        stopTime = nextAnchor;
+
                     if (schedule.ScheduleEndsAt.HasValue)
                     {
                         if (startTime > schedule.ScheduleEndsAt.Value) break;
@@ -447,10 +451,10 @@ namespace ESP32_Controller.Services
                         triggers.Add(Trigger(schedule, ScheduleTriggerType.Stop, stopTime));
                 }
 
-                // Only the first date that occurs is expanded, and the date one day back is
-                // checked first. If yesterday matched, its anchor is used and today's cycles are
-                // not emitted separately; cycles that run past midnight continue from that anchor.
-                break;
+                // Dates are expanded in order until one gives a future trigger. Yesterday's cycles
+                // that run past midnight continue until today's anchor, where today's take over.
+                if (triggers.Any(t => t.TriggerTime > now))
+                    break;
             }
 
             return triggers
@@ -496,24 +500,31 @@ namespace ESP32_Controller.Services
         private static bool IsCurrentlyActive(OutputSchedule schedule, DateTime now)
         {
             if (IsScheduleExpired(schedule, now)) return false;
-            // Activity is checked only against the current date. A window or cycle that started
-            // yesterday and runs past midnight is not reported active by this method.
-            if (!OccursOnDate(schedule, now)) return false;
 
             if (schedule.ScheduleMode == "Window")
             {
                 if (!TryParseTime(schedule.StartTime, out TimeSpan start)) return false;
                 if (!TryParseTime(schedule.EndTime, out TimeSpan end)) return false;
 
-                var startTime = now.Date.Add(start);
-                var endTime = now.Date.Add(end);
-                if (endTime <= startTime)
-                    endTime = endTime.AddDays(1);
+                // Yesterday's window is checked too, since one that crosses midnight is still
+                // active until its end today.
+                foreach (var date in new[] { now.Date.AddDays(-1), now.Date })
+                {
+                    if (!OccursOnDate(schedule, date)) continue;
 
-                if (schedule.ScheduleEndsAt.HasValue && endTime > schedule.ScheduleEndsAt.Value)
-                    endTime = schedule.ScheduleEndsAt.Value;
+                    var startTime = date.Add(start);
+                    var endTime = date.Add(end);
+                    if (endTime <= startTime)
+                        endTime = endTime.AddDays(1);
 
-                return now >= startTime && now < endTime;
+                    if (schedule.ScheduleEndsAt.HasValue && endTime > schedule.ScheduleEndsAt.Value)
+                        endTime = schedule.ScheduleEndsAt.Value;
+
+                    if (now >= startTime && now < endTime)
+                        return true;
+                }
+
+                return false;
             }
 
             if (schedule.ScheduleMode == "Interval")
@@ -526,9 +537,10 @@ namespace ESP32_Controller.Services
                 int duration = schedule.RunDurationMinutes.Value;
                 int cycle = interval + duration;
                 var anchor = now.Date.Add(anchorTime);
-                // Before today's anchor, an interval schedule is inactive; yesterday's cycles are
-                // not carried over here.
-                if (now < anchor) return false;
+                // Before today's anchor, yesterday's cycles carry on, as in GetIntervalTriggers;
+                // they count only when yesterday is a date the schedule occurs on.
+                if (now < anchor) anchor = anchor.AddDays(-1);
+                if (!OccursOnDate(schedule, anchor)) return false;
 
                 double elapsed = (now - anchor).TotalMinutes;
                 int cycleIndex = (int)Math.Floor(elapsed / cycle);

@@ -7,6 +7,7 @@ namespace ESP32_Controller.Components.Pages
 {
     [Authorize]
     [Route("/about")]
+    [About.InteractiveServerRenderMode]
     public class About : ComponentBase
     {
         /// <summary>
@@ -381,6 +382,15 @@ namespace ESP32_Controller.Components.Pages
             {
                 activationMessage = ex.Message;
             }
+        }
+
+        /// <summary>
+        /// Nested attribute that gives this page interactive server rendering, which its click
+        /// and input handlers need.
+        /// </summary>
+        private sealed class InteractiveServerRenderModeAttribute : RenderModeAttribute
+        {
+            public override IComponentRenderMode Mode => RenderMode.InteractiveServer;
         }
     }
 }

@@ -543,7 +543,9 @@ namespace ESP32_Controller.Components.Pages
             [StringLength(200, ErrorMessage = "Email must be 200 characters or less.")]
             public string Email { get; set; } = string.Empty;
 
-            [StringLength(100, MinimumLength = 6, ErrorMessage = "New password must be at least 6 characters.")]
+            // A blank password passes, since blank keeps the current one; any other must have 6 to
+            // 100 characters.
+            [RegularExpression(".{6,100}", ErrorMessage = "New password must be at least 6 characters.")]
             public string Password { get; set; } = string.Empty;
 
             public string ConfirmPassword { get; set; } = string.Empty;

@@ -28,6 +28,7 @@ namespace ESP32_Controller.Components.Pages
         [Inject] private IEmailService EmailService { get; set; } = default!;
         [Inject] private NavigationManager Nav { get; set; } = default!;
         [Inject] private IDbContextFactory<AppDbContext> DbFactory { get; set; } = default!;
+        [Inject] private IConfiguration Configuration { get; set; } = default!;
 
         private sealed class EmailSettingsInputModel
         {
@@ -694,9 +695,8 @@ namespace ESP32_Controller.Components.Pages
         {
             try
             {
-                // The path is relative to the process's current working directory, so launching
-                // from another directory reads and writes a different file.
-                var settingsPath = Path.Combine(Directory.GetCurrentDirectory(), "runtime-settings.json");
+                // The same file in the data folder that Program.cs reads the port from at startup.
+                var settingsPath = Configuration["RuntimeSettingsPath"]!;
 
                 if (!File.Exists(settingsPath))
                     return 5233;
@@ -728,7 +728,7 @@ namespace ESP32_Controller.Components.Pages
         /// </summary>
         private void SavePortToFile(int port)
         {
-            var settingsPath = Path.Combine(Directory.GetCurrentDirectory(), "runtime-settings.json");
+            var settingsPath = Configuration["RuntimeSettingsPath"]!;
 
             var payload = new
             {

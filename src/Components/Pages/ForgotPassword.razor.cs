@@ -16,6 +16,7 @@ namespace ESP32_Controller.Components.Pages
     [AllowAnonymous]
     [Layout(typeof(LoginLayout))]
     [Route("/forgot-password")]
+    [ForgotPassword.InteractiveServerRenderMode]
     public class ForgotPassword : ComponentBase
     {
         private const string ScopeAttribute = "b-fqlqf9a26x";
@@ -175,6 +176,15 @@ namespace ESP32_Controller.Components.Pages
         private sealed class ForgotPasswordInputModel
         {
             public string Email { get; set; } = string.Empty;
+        }
+
+        /// <summary>
+        /// Nested attribute that gives this page interactive server rendering, which its click
+        /// and input handlers need.
+        /// </summary>
+        private sealed class InteractiveServerRenderModeAttribute : RenderModeAttribute
+        {
+            public override IComponentRenderMode Mode => RenderMode.InteractiveServer;
         }
     }
 }

@@ -563,9 +563,16 @@ namespace ESP32_Controller.Components.Pages
                     {
                         // Silent load: the loading text, message and delete confirmation stay as
                         // they are, so the page does not flash or lose an open confirm prompt
-                        // every 5 seconds. It does replace Role, which discards unsaved edits to
-                        // name, description and the alert checkbox.
+                        // every 5 seconds. The reloaded Role takes back the unsaved edits to name,
+                        // description and the alert checkbox, so only status and outputs refresh.
+                        var edited = Role;
                         await LoadRoleData(true);
+                        if (edited != null && Role != null)
+                        {
+                            Role.Name = edited.Name;
+                            Role.Description = edited.Description;
+                            Role.EmailNotificationsEnabled = edited.EmailNotificationsEnabled;
+                        }
                         StateHasChanged();
                     });
                 }
@@ -723,6 +730,9 @@ namespace ESP32_Controller.Components.Pages
 
             if (output != null)
             {
+                // The page's context keeps the row it tracked on an earlier toggle, so the stored
+                // value is read again before it is flipped.
+                await Db.Entry(output).ReloadAsync();
                 output.Status = !output.Status;
                 output.LastStatusWrittenAt = DateTime.Now;
                 await Db.SaveChangesAsync();

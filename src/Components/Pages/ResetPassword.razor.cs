@@ -15,6 +15,7 @@ namespace ESP32_Controller.Components.Pages;
 [Authorize]
 [Layout(typeof(LoginLayout))]
 [Route("/reset-password")]
+[ResetPassword.InteractiveServerRenderMode]
 public class ResetPassword : ComponentBase
 {
     [SupplyParameterFromQuery(Name = "token")]
@@ -247,5 +248,14 @@ public class ResetPassword : ComponentBase
         public string NewPassword { get; set; } = string.Empty;
 
         public string ConfirmPassword { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Nested attribute that gives this page interactive server rendering, which its click
+    /// and input handlers need.
+    /// </summary>
+    private sealed class InteractiveServerRenderModeAttribute : RenderModeAttribute
+    {
+        public override IComponentRenderMode Mode => RenderMode.InteractiveServer;
     }
 }

@@ -1,0 +1,9 @@
+namespace ESP32_Controller.Services;
+
+public enum LicenseStatusKind
+{
+    TrialNotStarted,
+    TrialActive,
+    TrialExpired,
+    Activated
+}
