@@ -81,6 +81,24 @@ public sealed class AppHost : WebApplicationFactory<Program>
 
 public static class Wait
 {
+    /// <summary>
+    /// Mail settings that point the program at an in-process SMTP server on this port.
+    /// </summary>
+    public static Models.EmailSettings Mail(int port) => new()
+    {
+        SmtpHost = "127.0.0.1",
+        SmtpPort = port,
+        EncryptionMode = "None",
+        AuthMode = "Password",
+        SenderName = "A-HAP",
+        SenderEmail = "server@a-hap.test",
+        Username = "mailer",
+        Secret = "secret",
+        IsEnabled = true,
+        NotificationEmail = "owner@a-hap.test",
+        UpdatedAtUtc = DateTime.UtcNow
+    };
+
     public static async Task Until(Func<bool> condition, int seconds = 20)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
