@@ -64,8 +64,9 @@ namespace ESP32_Controller.Services
                     else
                     {
                         // With no future trigger, including when the licence is inactive or no
-                        // schedule is enabled, the loop polls every 30 seconds.
-                        await DelaySafely(TimeSpan.FromSeconds(30), stoppingToken);
+                        // schedule is enabled, the loop polls every 30 seconds, or sooner when a
+                        // schedule change signals the wakeup.
+                        await _wakeup.WaitAsync(TimeSpan.FromSeconds(30), stoppingToken);
                     }
                 }
                 catch (OperationCanceledException)

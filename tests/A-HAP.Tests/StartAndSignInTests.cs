@@ -51,6 +51,7 @@ public class StartAndSignInTests
         var unticked = await SignIn("Admin123!", "/all-roles", rememberMe: false);
         Assert.Equal("/all-roles", unticked.Headers.Location!.OriginalString);
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/all-roles")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/settings/email-settings")).StatusCode);
 
         await client.PostAsync("/logout", null);
         var ticked = await SignIn("Admin123!", "//elsewhere.example", rememberMe: true);
