@@ -449,13 +449,37 @@ app.MapPost(
                 u.IsActive &&
                 (u.Username == Username || u.Email == Username));
 
+        // A locked-out account is refused without a password check until its lockout ends.
+        if (user != null &&
+            user.LockoutEndUtc > DateTime.UtcNow)
+        {
+            return Results.Redirect("/login?error=invalid");
+        }
+
         if (user == null ||
             !PasswordService.VerifyPassword(
                 Password,
                 user.PasswordHash))
         {
+            // Five wrong passwords in a row lock the account for five minutes.
+            if (user != null)
+            {
+                user.FailedLoginAttempts++;
+                if (user.FailedLoginAttempts >= 5)
+                {
+                    user.FailedLoginAttempts = 0;
+                    user.LockoutEndUtc = DateTime.UtcNow.AddMinutes(5);
+                }
+
+                await db.SaveChangesAsync();
+            }
+
             return Results.Redirect("/login?error=invalid");
         }
+
+        user.FailedLoginAttempts = 0;
+        user.LockoutEndUtc = null;
+        await db.SaveChangesAsync();
 
         var claims = new List<Claim>
         {

@@ -63,6 +63,10 @@ public class AccountsAndMailTests
         var body = mail.Data.Replace("=\r\n", "").Replace("=3D", "=");
         var token = Uri.UnescapeDataString(Regex.Match(body, "reset-password\\?token=([^\"\\s<]+)").Groups[1].Value);
 
+        // The link opens, signed out, as an interactive page, so its button works.
+        Assert.Contains("<!--Blazor:{\"type\":\"server\"",
+            await host.CreateClient().GetStringAsync("/reset-password?token=" + Uri.EscapeDataString(token)));
+
         for (var use = 1; use <= 2; use++)
         {
             ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/reset-password?token=" + Uri.EscapeDataString(token));

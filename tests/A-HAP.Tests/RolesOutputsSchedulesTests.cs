@@ -1,6 +1,7 @@
 using Bunit;
 using ESP32_Controller.Components.Pages;
 using ESP32_Controller.Models;
+using Microsoft.EntityFrameworkCore;
 using netDumbster.smtp;
 
 namespace ESP32_Controller.Tests;
@@ -83,6 +84,12 @@ public class RolesOutputsSchedulesTests
         var add = ctx.Render<AddOutput>(p => p.Add(x => x.RoleId, 1));
         add.Find("input.form-input").Change("Pump");
         add.Find("input[type=number]").Change("4");
+        host.Db(db => db.Database.ExecuteSqlRaw(
+            "CREATE TRIGGER refuse BEFORE INSERT ON RoleOutputs BEGIN SELECT RAISE(ABORT, 'refused'); END;"));
+        add.Find(".save-btn").Click();
+        Assert.Contains("Error:", add.Markup);
+        Assert.False(add.Find(".save-btn").HasAttribute("disabled"));
+        host.Db(db => db.Database.ExecuteSqlRaw("DROP TRIGGER refuse;"));
         add.Find(".save-btn").Click();
         var output = host.Db(db => db.RoleOutputs.Single());
         Assert.Equal((1, "Pump", 4, "Relay", false), (output.RoleId, output.Name, output.GpioPin, output.Type, output.Status));

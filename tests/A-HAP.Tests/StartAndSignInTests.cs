@@ -57,5 +57,22 @@ public class StartAndSignInTests
         var ticked = await SignIn("Admin123!", "//elsewhere.example", rememberMe: true);
         Assert.Equal("/", ticked.Headers.Location!.OriginalString);
         Assert.Contains("expires=", string.Join(";", ticked.Headers.GetValues("Set-Cookie")));
+
+        // The sign-in above cleared the first wrong password, so four more still let it in; a
+        // fifth in a row locks the account, even against the right password, until the lockout ends.
+        await client.PostAsync("/logout", null);
+        for (var i = 0; i < 4; i++)
+            await SignIn("wrong", "/", rememberMe: false);
+        Assert.Equal("/", (await SignIn("Admin123!", "/", rememberMe: false)).Headers.Location!.OriginalString);
+        await client.PostAsync("/logout", null);
+        for (var i = 0; i < 5; i++)
+            await SignIn("wrong", "/", rememberMe: false);
+        Assert.Equal("/login?error=invalid", (await SignIn("Admin123!", "/", rememberMe: false)).Headers.Location!.OriginalString);
+        host.Db(db =>
+        {
+            db.AppUsers.Single().LockoutEndUtc = DateTime.UtcNow.AddSeconds(-1);
+            return db.SaveChanges();
+        });
+        Assert.Equal("/", (await SignIn("Admin123!", "/", rememberMe: false)).Headers.Location!.OriginalString);
     }
 }

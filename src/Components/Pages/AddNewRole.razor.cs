@@ -144,8 +144,8 @@ namespace ESP32_Controller.Components.Pages
                 };
 
                 Db.Roles.Add(newRole);
-                // If saving fails, the added entity stays tracked in this context. A later submit
-                // on the same page will save it along with the new one.
+                // If saving fails, the catch below stops tracking the added entity, so a later
+                // submit on the same page saves only its own.
                 await Db.SaveChangesAsync();
 
                 Nav.NavigateTo("/all-roles");
@@ -155,6 +155,7 @@ namespace ESP32_Controller.Components.Pages
                 // Shows raw exception text. The user remains on the page with the form values
                 // intact.
                 Message = "Error: " + ex.Message;
+                Db.ChangeTracker.Clear();
             }
         }
 

@@ -204,6 +204,10 @@ namespace ESP32_Controller.Components.Pages
         /// </summary>
         private async Task SaveOutput()
         {
+            // A second click can arrive before the disabled button has rendered.
+            if (IsSaving)
+                return;
+
             if (string.IsNullOrWhiteSpace(Output.Name))
             {
                 Message = "Output name is required.";
@@ -216,14 +220,24 @@ namespace ESP32_Controller.Components.Pages
             Message = string.Empty;
 
             // Output is the instance the form is bound to, so the tracked entity carries whatever
-            // the inputs hold at this moment.
+            // the inputs hold at this moment, and a retry after a failed save saves that same one.
             Db.RoleOutputs.Add(Output);
-            await Db.SaveChangesAsync();
-
-            IsSaving = false;
+            try
+            {
+                await Db.SaveChangesAsync();
+            }
+            catch (Exception ex)
+            {
+                Message = "Error: " + ex.Message;
+                return;
+            }
+            finally
+            {
+                IsSaving = false;
+            }
 
             // Navigation only happens after SaveChangesAsync completes; if it throws, the page
-            // stays and nothing below it runs.
+            // stays with the error shown.
             Nav.NavigateTo($"/manage-role/{RoleId}");
         }
 

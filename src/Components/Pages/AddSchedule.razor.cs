@@ -95,6 +95,10 @@ public partial class AddSchedule
 
     private async Task SaveSchedule()
     {
+        // A second click can arrive before the disabled button has rendered.
+        if (IsSaving)
+            return;
+
         Message = string.Empty;
 
         if (string.IsNullOrWhiteSpace(Schedule.Name))
@@ -290,11 +294,21 @@ public partial class AddSchedule
         IsSaving = true;
 
         Db.OutputSchedules.Add(Schedule);
-        await Db.SaveChangesAsync();
+        try
+        {
+            await Db.SaveChangesAsync();
+        }
+        catch (Exception ex)
+        {
+            Message = "Error: " + ex.Message;
+            return;
+        }
+        finally
+        {
+            IsSaving = false;
+        }
         // Wakes the scheduler only after the commit, so it reads the new row.
         ScheduleWakeup.Signal();
-
-        IsSaving = false;
 
         Nav.NavigateTo($"/manage-output/{OutputId}");
     }

@@ -14,6 +14,7 @@ public partial class AllRoles : IDisposable
     private List<RoleRow> RoleRows = new();
     private bool _isLoading = false;
     private Timer? _refreshTimer;
+    private bool _disposed;
 
     private class RoleRow
     {
@@ -26,6 +27,10 @@ public partial class AllRoles : IDisposable
     protected override async Task OnInitializedAsync()
     {
         await LoadRolesAsync();
+
+        // Leaving the page while the load awaited disposes it first; a timer made after that
+        // would never be stopped.
+        if (_disposed) return;
 
         // First tick after five seconds, then every five; exceptions are logged so a failed
         // refresh does not crash the circuit.
@@ -104,6 +109,7 @@ public partial class AllRoles : IDisposable
 
     public void Dispose()
     {
+        _disposed = true;
         _refreshTimer?.Dispose();
     }
 }

@@ -44,6 +44,7 @@ namespace ESP32_Controller.Components.Pages
         private string Message = string.Empty;
 
         private System.Threading.Timer? _refreshTimer;
+        private bool _disposed;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
@@ -514,8 +515,10 @@ namespace ESP32_Controller.Components.Pages
         private void StartRefreshTimer()
         {
             // Disposes any earlier timer so that repeated starts never leave two timers refreshing
-            // the same page.
+            // the same page. Leaving the page while the first load awaited disposes it before this
+            // runs, and a timer made then would never be stopped.
             _refreshTimer?.Dispose();
+            if (_disposed) return;
 
             _refreshTimer = new System.Threading.Timer(async _ =>
             {
@@ -850,6 +853,7 @@ namespace ESP32_Controller.Components.Pages
         /// </summary>
         public void Dispose()
         {
+            _disposed = true;
             _refreshTimer?.Dispose();
         }
 

@@ -26,6 +26,9 @@ namespace ESP32_Controller.Components.Pages
         [Inject]
         private AppDbContext Db { get; set; } = default!;
 
+        [Inject]
+        private IDbContextFactory<AppDbContext> DbFactory { get; set; } = default!;
+
         [Parameter]
         public int Id { get; set; }
 
@@ -586,7 +589,9 @@ namespace ESP32_Controller.Components.Pages
         /// <summary>
         /// Loads the role and its outputs by Id with no tracking. The results are detached copies
         /// used only for display and editing. Saves always re-query a tracked entity. When silent
-        /// is false, the loading flag is set and the message and delete prompt are cleared.
+        /// is false, the loading flag is set and the message and delete prompt are cleared. A
+        /// silent load reads through a context of its own, since the refresh timer can run one
+        /// while a save, delete or toggle awaits the page's context.
         /// </summary>
         private async Task LoadRoleData(bool silent = false)
         {
@@ -597,7 +602,10 @@ namespace ESP32_Controller.Components.Pages
                 ShowDeleteConfirm = false;
             }
 
-            Role = await Db.Roles
+            await using var silentDb = silent ? await DbFactory.CreateDbContextAsync() : null;
+            var db = silentDb ?? Db;
+
+            Role = await db.Roles
                 .AsNoTracking()
                 .FirstOrDefaultAsync(r => r.RoleId == Id);
 
@@ -605,7 +613,7 @@ namespace ESP32_Controller.Components.Pages
             // Id, so the not-found view never pairs with old rows.
             if (Role != null)
             {
-                Outputs = await Db.RoleOutputs
+                Outputs = await db.RoleOutputs
                     .AsNoTracking()
                     .Where(o => o.RoleId == Id)
                     .OrderBy(o => o.OutputId)

@@ -82,6 +82,7 @@ namespace ESP32_Controller.Components.Pages
         private string Message = string.Empty;
 
         private System.Threading.Timer? _refreshTimer;
+        private bool _disposed;
 
         /// <summary>
         /// Time and date fields are edited through these typed inputs rather than directly on
@@ -495,6 +496,9 @@ namespace ESP32_Controller.Components.Pages
         private void StartRefreshTimer()
         {
             _refreshTimer?.Dispose();
+            // Leaving the page while the first load awaited disposes it before this runs, and a
+            // timer made then would never be stopped.
+            if (_disposed) return;
             // The callback runs on a thread-pool thread. InvokeAsync moves the refresh and
             // re-render onto the component's dispatcher.
             _refreshTimer = new System.Threading.Timer(async _ =>
@@ -966,6 +970,7 @@ namespace ESP32_Controller.Components.Pages
         public void Dispose()
         {
             // Stops further ticks. A callback already running may still finish.
+            _disposed = true;
             _refreshTimer?.Dispose();
         }
 
