@@ -53,6 +53,8 @@ public sealed class AppHost : WebApplicationFactory<Program>
     /// </summary>
     public BunitContext Pages(int? signedInUserId = null, string name = "admin")
     {
+        // A page's first mail send or password hash can take more than bUnit's 1 s wait on CI.
+        BunitContext.DefaultWaitTimeout = TimeSpan.FromSeconds(15);
         var ctx = new BunitContext();
         ctx.Services.AddFallbackServiceProvider(Services);
         var auth = ctx.AddAuthorization();
