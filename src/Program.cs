@@ -9,11 +9,11 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using System.Security.Claims;
 
-var forceWindowsService =
+var isWindowsService =
     OperatingSystem.IsWindows() &&
     WindowsServiceHelpers.IsWindowsService();
 
-if (forceWindowsService)
+if (isWindowsService)
 {
     Directory.SetCurrentDirectory(AppContext.BaseDirectory);
 }
@@ -21,7 +21,7 @@ if (forceWindowsService)
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions
 {
     Args = args,
-    ContentRootPath = forceWindowsService
+    ContentRootPath = isWindowsService
         ? AppContext.BaseDirectory
         : Directory.GetCurrentDirectory()
 });
@@ -93,7 +93,7 @@ builder.Services.AddScoped<ILicenseService, LicenseService>();
 builder.Services.AddControllers();
 
 builder.Services
-    .AddAuthentication("Cookies")
+    .AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
     .AddCookie(options =>
     {
         options.LoginPath = "/login";
@@ -503,7 +503,7 @@ app.MapPost(
         var identity =
             new ClaimsIdentity(
                 claims,
-                "Cookies");
+                CookieAuthenticationDefaults.AuthenticationScheme);
 
         var principal =
             new ClaimsPrincipal(identity);
@@ -515,7 +515,7 @@ app.MapPost(
                 StringComparison.OrdinalIgnoreCase);
 
         var authProperties =
-            new Microsoft.AspNetCore.Authentication.AuthenticationProperties
+            new AuthenticationProperties
             {
                 IsPersistent = isPersistent,
                 AllowRefresh = true
@@ -528,7 +528,7 @@ app.MapPost(
         }
 
         await httpContext.SignInAsync(
-            "Cookies",
+            CookieAuthenticationDefaults.AuthenticationScheme,
             principal,
             authProperties);
 
@@ -549,7 +549,7 @@ app.MapPost(
     "/logout",
     async (HttpContext httpContext) =>
     {
-        await httpContext.SignOutAsync("Cookies");
+        await httpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
 
         return Results.Redirect("/login");
     })
