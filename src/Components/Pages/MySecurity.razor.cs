@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using System.ComponentModel.DataAnnotations;
 using System.Linq.Expressions;
-using ESP32_Controller.Components;
+using System.Security.Claims;
 
 namespace ESP32_Controller.Components.Pages
 {
@@ -273,7 +273,7 @@ namespace ESP32_Controller.Components.Pages
             // This is the standard name-identifier claim type. A missing or non-numeric value
             // leaves CurrentUserId null, which is then treated as "user not found", not as an
             // error.
-            var claim = user.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            var claim = user.FindFirst(ClaimTypes.NameIdentifier)?.Value;
 
             if (int.TryParse(claim, out var userId))
             {
