@@ -29,8 +29,7 @@ public class EmailService : IEmailService
 </div>
 """;
 
-        var result = await SendEmailAsync(toEmail, subject, body, isHtml: true);
-        return result;
+        return await SendEmailAsync(toEmail, subject, body, isHtml: true);
     }
 
     public async Task<(bool Success, string Message)> SendRoleStatusAlertAsync(
@@ -54,15 +53,14 @@ public class EmailService : IEmailService
 </div>
 """;
 
-        var result = await SendEmailAsync(toEmail, subject, body, isHtml: true);
-        return result;
+        return await SendEmailAsync(toEmail, subject, body, isHtml: true);
     }
 
-       /// <summary>
-       /// Never throws for mail problems; every failure comes back as (false, reason) for the
-       /// caller to show or log.
-       /// </summary>
-       public async Task<(bool Success, string Message)> SendEmailAsync(
+    /// <summary>
+    /// Never throws for mail problems; every failure comes back as (false, reason) for the
+    /// caller to show or log.
+    /// </summary>
+    public async Task<(bool Success, string Message)> SendEmailAsync(
         string toEmail,
         string subject,
         string body,
