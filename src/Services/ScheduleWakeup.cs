@@ -1,12 +1,6 @@
-using Microsoft.Extensions.DependencyInjection;
-using ESP32_Controller.Data;
-using ESP32_Controller.Models;
-using Microsoft.EntityFrameworkCore;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Components.Authorization;
-using ESP32_Controller.Services;
 
 namespace ESP32_Controller.Services
 {
