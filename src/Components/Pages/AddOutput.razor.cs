@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Components.Web;
 
 namespace ESP32_Controller.Components.Pages
 {
-[Authorize]
+    [Authorize]
     [Route("/add-output/{roleId:int}")]
     [AddOutput.InteractiveServerRenderMode]
     public class AddOutput : ComponentBase

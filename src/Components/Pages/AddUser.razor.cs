@@ -53,7 +53,7 @@ public class AddUser : ComponentBase
         "<option value=\"false\" " + Scope + ">Inactive</option>";
 
     [Inject] private NavigationManager Nav { get; set; } = default!;
-    [Inject] private Microsoft.EntityFrameworkCore.IDbContextFactory<Data.AppDbContext> DbFactory { get; set; } = default!;
+    [Inject] private IDbContextFactory<Data.AppDbContext> DbFactory { get; set; } = default!;
 
     private AddUserInputModel Model = new();
     private bool IsSaving;
@@ -250,10 +250,10 @@ public class AddUser : ComponentBase
 
             // Uniqueness is checked on the trimmed value, and the trimmed value is also what gets
             // stored. With " bob " and "bob", the second attempt is reported as a duplicate.
-            var existingUser = await db.AppUsers
+            var usernameExists = await db.AppUsers
                 .AnyAsync(x => x.Username == Model.Username.Trim());
 
-            if (existingUser)
+            if (usernameExists)
             {
                 Message = "That username already exists.";
                 return;
@@ -261,10 +261,10 @@ public class AddUser : ComponentBase
 
             // The username is checked first, so when both are taken only the username message is
             // shown.
-            var existingEmail = await db.AppUsers
+            var emailExists = await db.AppUsers
                 .AnyAsync(x => x.Email == Model.Email.Trim());
 
-            if (existingEmail)
+            if (emailExists)
             {
                 Message = "That email address already exists.";
                 return;
