@@ -87,7 +87,7 @@ namespace ESP32_Controller.Controllers
 
             foreach (var output in outputs)
             {
-                result[output.GpioPin.ToString()] = output.Status != false ? 1 : 0;
+                result[output.GpioPin.ToString()] = output.Status ? 1 : 0;
             }
 
             return Ok(result);

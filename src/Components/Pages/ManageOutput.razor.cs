@@ -799,7 +799,7 @@ namespace ESP32_Controller.Components.Pages
                 "Daily" => "Daily",
 
                 "SelectedWeekdays" when !string.IsNullOrWhiteSpace(schedule.DaysOfWeek) =>
-                    $"{schedule.DaysOfWeek}",
+                    schedule.DaysOfWeek,
 
                 "SelectedWeekdays" =>
                     "Selected weekdays",
